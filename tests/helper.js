@@ -11,7 +11,7 @@ const tempDir = name => fs.mkdtempSync(path.join(os.tmpdir(), name + '-'));
 const records = home => path.join(home, '.local', 'share', 'LANRERIA', 'CAWorkersCompStudio');
 
 function run(home, args = [], env = {}) {
-  const proc = spawn('mono', [exe, ...args], { env: { ...process.env, ...env, HOME: home }, stdio: 'ignore' });
+  const proc = spawn('mono', [exe, ...args], { env: { ...process.env, ...env, HOME: home }, stdio: process.env.WC_DEBUG ? 'inherit' : 'ignore' });
   proc.exited = new Promise(r => proc.on('exit', code => r(code)));
   return proc;
 }
@@ -24,4 +24,42 @@ async function until(what, test, ms = 60000) {
   throw new Error('Timed out waiting for ' + what);
 }
 
-module.exports = { exe, sleep, tempDir, records, run, until };
+const xdo = (...args) => execFileSync('xdotool', args, { encoding: 'utf8' }).trim();
+const findWindow = name => until(`window ${name}`, () => { try { return xdo('search', '--name', name).split('\n')[0]; } catch { return ''; } });
+
+// Types each text into the window of that title, Tab between them, then Return.
+async function answer(name, ...texts) {
+  const window = await findWindow(name);
+  await sleep(500);
+  xdo('windowfocus', '--sync', window);
+  texts.forEach((text, i) => { if (i) xdo('key', 'Tab'); xdo('type', '--delay', '10', text); });
+  xdo('key', 'Return');
+}
+
+// Starts the program and connects to its page once it has asked for licenseInfo and load.
+async function open(home, env = {}) {
+  const portFile = path.join(records(home), 'Browser', 'DevToolsActivePort');
+  fs.rmSync(portFile, { force: true });
+  const proc = run(home, [], env);
+  const port = await until('DevToolsActivePort', () => fs.existsSync(portFile) && fs.readFileSync(portFile, 'utf8').split('\n')[0]);
+  const browser = await chromium.connectOverCDP(`http://127.0.0.1:${port}`);
+  const page = await until('the studio page', () => browser.contexts()[0].pages().find(p => p.url().endsWith('/index.html')));
+  await page.waitForFunction(() => /loaded|saved records|Error|not|\./.test(document.getElementById('status')?.textContent.replace(/…$/, '')), null, { timeout: 60000 });
+  return { proc, browser, page };
+}
+
+// Closes the main window as its close button does and waits for the program to end.
+async function close(app) {
+  execFileSync('python3', [path.join(__dirname, 'close-window.py'), await findWindow('^California Workers')]);
+  await app.proc.exited;
+  await app.browser.close().catch(() => {});
+}
+
+// Clicks a button and waits for the status line to settle.
+async function click(page, id) {
+  await page.click('#' + id);
+  await page.waitForFunction(() => document.getElementById('status').textContent !== 'Working…', null, { timeout: 60000 });
+  return page.textContent('#status');
+}
+
+module.exports = { exe, sleep, tempDir, records, run, until, answer, open, close, click };

@@ -1,0 +1,142 @@
+// The studio page: keeps the records, sends the host one request at a time and shows its replies.
+const $ = id => document.getElementById(id);
+const FORMS = ['PR-2', 'PR-3', 'PR-4', '5021', 'RFA', '10133.36'];
+const CLAIM_FIELDS = [['claimNumber'], ['patient'], ['birthDate', 'date'], ['injuryDate', 'date'], ['employer']];
+const REPORT_FIELDS = [['form', 'form'], ['date', 'date'], ['details', 'details']];
+let records = { version: 1, practice: {}, claims: [], reports: [] }, claim = null, report = null;
+
+let lastId = 0, running = 0, queue = Promise.resolve();
+const waiting = new Map();
+window.chrome.webview.addEventListener('message', ({ data }) => {
+  const reply = waiting.get(data.id);
+  if (!reply) return;
+  waiting.delete(data.id);
+  if (data.ok) reply.resolve(data.data); else reply.reject(new Error(data.error));
+});
+
+function request(action, payload = null) {
+  running++;
+  const result = queue.then(() => new Promise((resolve, reject) => {
+    const id = String(++lastId);
+    waiting.set(id, { resolve, reject });
+    window.chrome.webview.postMessage({ id, action, payload });
+  }));
+  queue = result.catch(() => {});
+  return result.finally(() => running--);
+}
+
+function status(text, error = false) {
+  $('status').textContent = text;
+  $('status').classList.toggle('error', error);
+}
+
+async function act(work) {
+  status('Working…');
+  try { status(await work() || 'Done.'); } catch (error) { status(error.message, true); }
+}
+
+window.snapshotForClose = () => running ? null : records;
+
+function showLicense(info) {
+  $('userId').textContent = info.userId;
+  $('licenseState').textContent = !info.clockOk ? 'The system date is wrong: correct it to register or make reports.'
+    : info.registered ? `Registered until ${info.expires}.`
+    : info.canOutput ? `Evaluation: ${info.remaining} launches remaining after this one.`
+    : 'Evaluation ended. Register to make reports; records and backups stay open.';
+}
+
+function field(item, key, kind) {
+  const input = document.createElement(kind === 'form' ? 'select' : kind === 'details' ? 'textarea' : 'input');
+  if (kind === 'form') input.append(...FORMS.map(name => new Option(name)));
+  if (kind === 'date') input.type = 'date';
+  input.value = item[key] || '';
+  input.addEventListener('input', () => {
+    if (key === 'claimNumber') for (const r of records.reports) if (r.claimNumber === item[key]) r.claimNumber = input.value;
+    item[key] = input.value;
+  });
+  return input;
+}
+
+function table(id, items, fields, pick) {
+  $(id).tBodies[0].replaceChildren(...items.map(item => {
+    const row = document.createElement('tr');
+    row.item = item;
+    for (const [key, kind] of fields) row.insertCell().append(field(item, key, kind));
+    row.addEventListener('focusin', () => pick(item));
+    return row;
+  }));
+}
+
+function mark(id, selected) {
+  for (const row of $(id).tBodies[0].rows) row.classList.toggle('selected', row.item === selected);
+}
+
+const claimReports = () => records.reports.filter(r => claim && r.claimNumber === claim.claimNumber);
+
+function pickReport(item) { report = item; mark('reports', report); }
+
+function pickClaim(item) {
+  if (claim !== item) { claim = item; report = null; showReports(); }
+  mark('claims', claim);
+}
+
+function showReports() {
+  table('reports', claimReports(), REPORT_FIELDS, pickReport);
+  mark('reports', report);
+}
+
+function render() {
+  for (const key of ['name', 'address', 'phone']) $('practice-' + key).value = records.practice[key] || '';
+  table('claims', records.claims, CLAIM_FIELDS, pickClaim);
+  mark('claims', claim);
+  showReports();
+}
+
+for (const key of ['name', 'address', 'phone'])
+  $('practice-' + key).addEventListener('input', e => { records.practice[key] = e.target.value; });
+
+$('addClaim').onclick = () => {
+  claim = { claimNumber: '', patient: '', birthDate: '', injuryDate: '', employer: '' };
+  records.claims.push(claim);
+  report = null;
+  render();
+  $('claims').tBodies[0].lastChild.querySelector('input').focus();
+};
+$('deleteClaim').onclick = () => {
+  if (!claim) return status('Select a claim first.', true);
+  records.reports = records.reports.filter(r => r.claimNumber !== claim.claimNumber);
+  records.claims = records.claims.filter(c => c !== claim);
+  claim = report = null;
+  render();
+};
+$('addReport').onclick = () => {
+  if (!claim) return status('Select a claim first.', true);
+  report = { id: crypto.randomUUID(), claimNumber: claim.claimNumber, form: FORMS[0], date: new Date().toISOString().slice(0, 10), details: '' };
+  records.reports.push(report);
+  showReports();
+  $('reports').tBodies[0].lastChild.querySelector('select').focus();
+};
+$('deleteReport').onclick = () => {
+  if (!report) return status('Select a report first.', true);
+  records.reports = records.reports.filter(r => r !== report);
+  report = null;
+  showReports();
+};
+
+$('save').onclick = () => act(async () => (await request('save', records)).backupWarning
+  ? 'Saved, but the daily recovery copy could not be written.' : 'Saved.');
+$('activate').onclick = () => act(async () => {
+  showLicense(await request('activate', $('passcode').value));
+  $('passcode').value = '';
+  return 'Registered.';
+});
+$('removeLicense').onclick = () => act(async () => { showLicense(await request('removeLicense')); return 'Registration removed.'; });
+
+act(async () => {
+  showLicense(await request('licenseInfo'));
+  const saved = await request('load');
+  if (saved) records = JSON.parse(saved);
+  render();
+  $('records').disabled = false;
+  return saved ? 'Records loaded.' : 'No saved records yet.';
+});

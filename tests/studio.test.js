@@ -1,0 +1,67 @@
+const test = require('node:test');
+const assert = require('node:assert');
+const fs = require('node:fs'), path = require('node:path');
+const { tempDir, records, answer, open, close, click } = require('./helper');
+
+const home = tempDir('wc-studio');
+const values = (page, selector) => page.$$eval(selector, inputs => inputs.map(i => i.value));
+
+async function addClaim(page, claim, form, details) {
+  await page.click('#addClaim');
+  const inputs = page.locator('#claims tbody tr').last().locator('input');
+  for (const [i, value] of claim.entries()) await inputs.nth(i).fill(value);
+  await page.click('#addReport');
+  const report = page.locator('#reports tbody tr').last();
+  await report.locator('select').selectOption(form);
+  await report.locator('textarea').fill(details);
+}
+
+test('the licence shows the evaluation and refuses a wrong or empty passcode', async () => {
+  const app = await open(home);
+  const { page } = app;
+  const id = await page.textContent('#userId');
+  assert.match(id, /^\d{6}$/);
+  assert.strictEqual(await page.textContent('#licenseState'), 'Evaluation: 4 launches remaining after this one.');
+  for (const passcode of ['cms00000001', '']) {
+    await page.fill('#passcode', passcode);
+    assert.match(await click(page, 'activate'), /^Passcode does not match your current User ID/);
+    assert.strictEqual(await page.textContent('#userId'), id);
+    assert.match(await page.textContent('#licenseState'), /^Evaluation: 4/);
+  }
+  await close(app);
+});
+
+test('claims and reports saved are there after a restart', async () => {
+  let app = await open(home);
+  await app.page.fill('#practice-name', 'Valley Clinic');
+  await addClaim(app.page, ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme'], 'PR-4', 'Left wrist strain.');
+  await addClaim(app.page, ['00456', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith'], 'RFA', 'Physical therapy.');
+  assert.strictEqual(await click(app.page, 'save'), 'Saved.');
+  await close(app);
+  app = await open(home);
+  assert.deepStrictEqual(await values(app.page, '#claims input'),
+    ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme', '00456', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith']);
+  await app.page.locator('#claims input').nth(5).click();
+  assert.deepStrictEqual(await values(app.page, '#reports select, #reports textarea'), ['RFA', 'Physical therapy.']);
+  await close(app);
+});
+
+test('edits left unsaved are saved when the main window closes', async () => {
+  let app = await open(home);
+  await app.page.fill('#practice-name', 'Valley Clinic North');
+  await close(app);
+  app = await open(home);
+  assert.strictEqual(await app.page.inputValue('#practice-name'), 'Valley Clinic North');
+  await close(app);
+});
+
+test('a damaged records file is replaced by the newest readable recovery copy', async () => {
+  const db = path.join(records(home), 'records.dat');
+  fs.writeFileSync(db, 'damaged');
+  const [app] = await Promise.all([open(home), answer('^Recover saved records$')]);
+  assert.strictEqual(await app.page.textContent('#status'), 'Records loaded.');
+  assert.strictEqual(await app.page.inputValue('#practice-name'), 'Valley Clinic North');
+  assert.strictEqual((await values(app.page, '#claims input')).length, 10);
+  assert.ok(fs.readdirSync(records(home)).some(name => name.startsWith('records.dat.damaged-')));
+  await close(app);
+});
