@@ -49,7 +49,7 @@ public sealed class CoreWebView2Environment
             var portFile = Path.Combine(userDataFolder, "DevToolsActivePort");
             File.Delete(portFile);
             var arguments = $"--user-data-dir=\"{userDataFolder}\" --remote-debugging-port=0 --no-first-run --no-default-browser-check --disable-background-networking --disable-component-update --disable-sync --disable-quic" +
-                (Environment.UserName == "root" ? " --no-sandbox" : "") + $" --window-position={bounds.X},{bounds.Y} --window-size={bounds.Width},{bounds.Height} --app=about:blank";
+                (Environment.UserName == "root" ? " --no-sandbox" : "") + $" --window-position={bounds.X},{bounds.Y} --window-size={bounds.Width},{bounds.Height} --app=data:text/html,";
             browser = Process.Start(new ProcessStartInfo("chromium", arguments) { UseShellExecute = false });
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Close();
             string[] port = [];
