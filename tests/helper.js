@@ -24,14 +24,21 @@ async function until(what, test, ms = 60000) {
   throw new Error('Timed out waiting for ' + what);
 }
 
-const xdo = (...args) => execFileSync('xdotool', args, { encoding: 'utf8' }).trim();
+const xdo = (...args) => execFileSync('xdotool', args, { encoding: 'utf8', stdio: ['ignore', 'pipe', 'ignore'] }).trim();
 const findWindow = name => until(`window ${name}`, () => { try { return xdo('search', '--name', name).split('\n')[0]; } catch { return ''; } });
 
-// Types each text into the window of that title, Tab between them, then Return.
-async function answer(name, ...texts) {
+async function focus(name) {
   const window = await findWindow(name);
   await sleep(500);
   xdo('windowfocus', '--sync', window);
+}
+
+// Focuses the window of that title and presses a key.
+const press = (name, key) => focus(name).then(() => xdo('key', key));
+
+// Types each text into the window of that title, Tab between them, then Return.
+async function answer(name, ...texts) {
+  await focus(name);
   texts.forEach((text, i) => { if (i) xdo('key', 'Tab'); xdo('type', '--delay', '10', text); });
   xdo('key', 'Return');
 }
@@ -62,4 +69,4 @@ async function click(page, id) {
   return page.textContent('#status');
 }
 
-module.exports = { exe, sleep, tempDir, records, run, until, answer, open, close, click };
+module.exports = { exe, sleep, tempDir, records, run, until, press, answer, open, close, click };

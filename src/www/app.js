@@ -125,6 +125,17 @@ $('deleteReport').onclick = () => {
 
 $('save').onclick = () => act(async () => (await request('save', records)).backupWarning
   ? 'Saved, but the daily recovery copy could not be written.' : 'Saved.');
+for (const action of ['backup', 'portableBackup'])
+  $(action).onclick = () => act(async () => await request(action, records) ? 'Backup written.' : 'Backup cancelled.');
+for (const action of ['restore', 'portableRestore'])
+  $(action).onclick = () => act(async () => {
+    const restored = await request(action, records);
+    if (restored === null) return 'Restore cancelled.';
+    records = JSON.parse(restored);
+    claim = report = null;
+    render();
+    return 'Records restored.';
+  });
 $('activate').onclick = () => act(async () => {
   showLicense(await request('activate', $('passcode').value));
   $('passcode').value = '';
