@@ -55,9 +55,12 @@ async function open(home, env = {}) {
   return { proc, browser, page };
 }
 
-// Closes the main window as its close button does and waits for the program to end.
+// Closes a window as its close button does.
+const closeWindow = async name => execFileSync('python3', [path.join(__dirname, 'close-window.py'), await findWindow(name)]);
+
+// Closes the main window and waits for the program to end.
 async function close(app) {
-  execFileSync('python3', [path.join(__dirname, 'close-window.py'), await findWindow('^California Workers')]);
+  await closeWindow('^California Workers');
   await app.proc.exited;
   await app.browser.close().catch(() => {});
 }
@@ -69,4 +72,4 @@ async function click(page, id) {
   return page.textContent('#status');
 }
 
-module.exports = { exe, sleep, tempDir, records, run, until, press, answer, open, close, click };
+module.exports = { exe, sleep, tempDir, records, run, until, press, answer, open, closeWindow, close, click };

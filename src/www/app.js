@@ -123,6 +123,44 @@ $('deleteReport').onclick = () => {
   showReports();
 };
 
+function selectedReport() {
+  if (!report) throw new Error('Select a report first.');
+  return report;
+}
+
+const fill = async item => Forms.fill(Forms.fromBase64(await request('template', item.form)), records.practice, claim, item);
+
+async function packet() {
+  const reports = claimReports();
+  if (!reports.length) throw new Error('The selected claim has no reports.');
+  const filled = [];
+  for (const item of reports) filled.push(await fill(item));
+  return Forms.toBase64(await Forms.merge(filled));
+}
+
+$('formPdf').onclick = () => act(async () => {
+  const item = selectedReport();
+  return await request('officialPdf', { type: item.form, bytes: Forms.toBase64(await fill(item)) }) ? 'Form PDF saved.' : 'Cancelled.';
+});
+$('packetPdf').onclick = () => act(async () => (await request('packetPdf', { bytes: await packet() })).saved ? 'Packet saved.' : 'Cancelled.');
+$('printPacket').onclick = () => act(async () => { await request('printPacket', { bytes: await packet() }); return 'Print window closed.'; });
+$('reportPdf').onclick = () => act(async () => {
+  const item = selectedReport(), practice = records.practice;
+  const lines = [['Practice', practice.name], ['Address', practice.address], ['Phone', practice.phone], ['Patient', claim.patient],
+    ['Date of birth', claim.birthDate], ['Claim number', claim.claimNumber], ['Date of injury', claim.injuryDate], ['Employer', claim.employer],
+    ['Form', item.form], ['Report date', item.date]];
+  const title = document.createElement('h1'), details = document.createElement('pre');
+  title.textContent = `${item.form} medical report`;
+  details.textContent = item.details || '';
+  $('report').replaceChildren(title, ...lines.map(([name, value]) => {
+    const line = document.createElement('p');
+    line.textContent = `${name}: ${value || ''}`;
+    return line;
+  }), details);
+  document.body.classList.add('printing');
+  try { return await request('pdf') ? 'Report PDF saved.' : 'Cancelled.'; } finally { document.body.classList.remove('printing'); }
+});
+
 $('save').onclick = () => act(async () => (await request('save', records)).backupWarning
   ? 'Saved, but the daily recovery copy could not be written.' : 'Saved.');
 for (const action of ['backup', 'portableBackup'])
