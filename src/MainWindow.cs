@@ -619,8 +619,9 @@ internal sealed class MainWindow : Form
                      }
                      break;
              // Looks up the key in Links and opens that address with the default shell handler; an
-             // unknown key throws.
-             case "official": string key = p.GetString()!; if (!Links.TryGetValue(key, out string? url)) throw new InvalidOperationException("Unknown resource."); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); Reply(id, true); break;
+             // unknown key throws. On Unix that handler is xdg-open, called directly: Mono's shell
+             // execute finds it but never starts it.
+             case "official": string key = p.GetString()!; if (!Links.TryGetValue(key, out string? url)) throw new InvalidOperationException("Unknown resource."); System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new System.Diagnostics.ProcessStartInfo("xdg-open", url) { UseShellExecute = false } : new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); Reply(id, true); break;
              default: throw new InvalidOperationException("Unsupported action.");
           }
      }
