@@ -2,6 +2,7 @@
 const $ = id => document.getElementById(id);
 const FORMS = ['PR-2', 'PR-3', 'PR-4', '5021', 'RFA', '10133.36'];
 const CLAIM_FIELDS = [['claimNumber'], ['patient'], ['birthDate', 'date'], ['injuryDate', 'date'], ['employer']];
+const HEADERS = ['Claim number', 'Patient', 'Date of birth', 'Date of injury', 'Employer'];
 const REPORT_FIELDS = [['form', 'form'], ['date', 'date'], ['details', 'details']];
 let records = { version: 1, practice: {}, claims: [], reports: [] }, claim = null, report = null;
 
@@ -122,6 +123,55 @@ $('deleteReport').onclick = () => {
   report = null;
   showReports();
 };
+
+function parseCsv(text) {
+  const rows = [[]];
+  let value = '', quoted = false;
+  for (let i = 0; i < text.length; i++) {
+    const c = text[i];
+    if (quoted) {
+      if (c !== '"') value += c;
+      else if (text[i + 1] === '"') { value += '"'; i++; }
+      else quoted = false;
+    } else if (c === '"') quoted = true;
+    else if (c === ',') { rows.at(-1).push(value); value = ''; }
+    else if (c === '\r' || c === '\n') {
+      if (c === '\r' && text[i + 1] === '\n') i++;
+      rows.at(-1).push(value); value = ''; rows.push([]);
+    } else value += c;
+  }
+  rows.at(-1).push(value);
+  return rows.filter(row => row.some(v => v !== ''));
+}
+
+function importClaims([header = [], ...rows]) {
+  const keys = header.map(name => CLAIM_FIELDS[HEADERS.indexOf(name.trim())]?.[0]);
+  if (!keys.includes('claimNumber')) throw new Error('The first row must name the columns, Claim number among them.');
+  let added = 0, updated = 0;
+  for (const row of rows) {
+    const values = {};
+    keys.forEach((key, i) => { if (key) values[key] = row[i] ?? ''; });
+    const existing = records.claims.find(c => c.claimNumber === values.claimNumber);
+    if (existing) { Object.assign(existing, values); updated++; }
+    else { records.claims.push({ claimNumber: '', patient: '', birthDate: '', injuryDate: '', employer: '', ...values }); added++; }
+  }
+  render();
+  return `Claims imported: ${added} added, ${updated} updated.`;
+}
+
+const claimRows = template => [HEADERS, ...(template ? [] : records.claims.map(c => CLAIM_FIELDS.map(([key]) => c[key] || '')))];
+const csv = rows => rows.map(row => row.map(v => /[",\r\n]/.test(v) ? `"${v.replace(/"/g, '""')}"` : v).join(',')).join('\r\n') + '\r\n';
+
+$('importClaims').onclick = () => act(async () => {
+  const file = await request('importClaims');
+  return !file ? 'Import cancelled.' : importClaims(file.kind === 'csv' ? parseCsv(file.text) : file.rows);
+});
+for (const [id, template] of [['exportCsv', false], ['templateCsv', true]])
+  $(id).onclick = () => act(async () => await request('claimsCsv', { text: csv(claimRows(template)), template }) ? 'CSV written.' : 'Cancelled.');
+for (const [id, template] of [['exportXlsx', false], ['templateXlsx', true]])
+  $(id).onclick = () => act(async () => await request('claimsXlsx', { rows: claimRows(template), template }) ? 'Workbook written.' : 'Cancelled.');
+for (const button of document.querySelectorAll('[data-link]'))
+  button.onclick = () => act(async () => { await request('official', button.dataset.link); return `Opened ${button.textContent}.`; });
 
 function selectedReport() {
   if (!report) throw new Error('Select a report first.');
