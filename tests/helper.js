@@ -11,7 +11,7 @@ const tempDir = name => fs.mkdtempSync(path.join(os.tmpdir(), name + '-'));
 const records = home => path.join(home, '.local', 'share', 'LANRERIA', 'CAWorkersCompStudio');
 
 function run(home, args = [], env = {}) {
-  const proc = spawn('mono', [exe, ...args], { env: { ...process.env, ...env, HOME: home }, stdio: process.env.WC_DEBUG ? 'inherit' : 'ignore' });
+  const proc = spawn('mono', [exe, ...args], { env: { ...process.env, ...env, HOME: home }, stdio: 'ignore' });
   proc.exited = new Promise(r => proc.on('exit', code => r(code)));
   return proc;
 }
