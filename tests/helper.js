@@ -51,7 +51,7 @@ async function open(home, env = {}) {
   const port = await until('DevToolsActivePort', () => fs.existsSync(portFile) && fs.readFileSync(portFile, 'utf8').split('\n')[0]);
   const browser = await chromium.connectOverCDP(`http://127.0.0.1:${port}`);
   const page = await until('the studio page', () => browser.contexts()[0].pages().find(p => p.url().endsWith('/index.html')));
-  await page.waitForFunction(() => /loaded|saved records|Error|not|\./.test(document.getElementById('status')?.textContent.replace(/…$/, '')), null, { timeout: 60000 });
+  await page.waitForFunction(() => !/…$/.test(document.getElementById('status')?.textContent ?? '…'), null, { timeout: 60000 });
   return { proc, browser, page };
 }
 
