@@ -2,6 +2,8 @@
 const $ = id => document.getElementById(id);
 const FORMS = ['PR-2', 'PR-3', 'PR-4', '5021', 'RFA', '10133.36'];
 const CLAIM_FIELDS = [['claimNumber'], ['patient'], ['birthDate', 'date'], ['injuryDate', 'date'], ['employer']];
+const PRACTICE_FIELDS = ['name', 'address', 'phone'];
+const newClaim = () => Object.fromEntries(CLAIM_FIELDS.map(([key]) => [key, '']));
 const HEADERS = ['Claim number', 'Patient', 'Date of birth', 'Date of injury', 'Employer'];
 const REPORT_FIELDS = [['form', 'form'], ['date', 'date'], ['details', 'details']];
 let records = { version: 1, practice: {}, claims: [], reports: [] }, claim = null, report = null;
@@ -87,17 +89,17 @@ function showReports() {
 }
 
 function render() {
-  for (const key of ['name', 'address', 'phone']) $('practice-' + key).value = records.practice[key] || '';
+  for (const key of PRACTICE_FIELDS) $('practice-' + key).value = records.practice[key] || '';
   table('claims', records.claims, CLAIM_FIELDS, pickClaim);
   mark('claims', claim);
   showReports();
 }
 
-for (const key of ['name', 'address', 'phone'])
+for (const key of PRACTICE_FIELDS)
   $('practice-' + key).addEventListener('input', e => { records.practice[key] = e.target.value; });
 
 $('addClaim').onclick = () => {
-  claim = { claimNumber: '', patient: '', birthDate: '', injuryDate: '', employer: '' };
+  claim = newClaim();
   records.claims.push(claim);
   report = null;
   render();
@@ -153,7 +155,7 @@ function importClaims([header = [], ...rows]) {
     keys.forEach((key, i) => { if (key) values[key] = row[i] ?? ''; });
     const existing = records.claims.find(c => c.claimNumber === values.claimNumber);
     if (existing) { Object.assign(existing, values); updated++; }
-    else { records.claims.push({ claimNumber: '', patient: '', birthDate: '', injuryDate: '', employer: '', ...values }); added++; }
+    else { records.claims.push({ ...newClaim(), ...values }); added++; }
   }
   render();
   return `Claims imported: ${added} added, ${updated} updated.`;
