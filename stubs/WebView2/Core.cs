@@ -48,7 +48,7 @@ public sealed class CoreWebView2Environment
             var portFile = Path.Combine(userDataFolder, "DevToolsActivePort");
             File.Delete(portFile);
             var arguments = $"--user-data-dir=\"{userDataFolder}\" --remote-debugging-port=0 --no-first-run --no-default-browser-check --disable-background-networking --disable-component-update --disable-sync --disable-quic" +
-                (Environment.UserName == "root" ? " --no-sandbox" : "") + $" --window-position={bounds.X},{bounds.Y} --window-size={bounds.Width},{bounds.Height} --app=data:text/html,";
+                (Environment.UserName == "root" ? " --no-sandbox" : "") + " --app=data:text/html,";
             browser = Process.Start(new ProcessStartInfo("chromium", arguments) { UseShellExecute = false });
             AppDomain.CurrentDomain.ProcessExit += (_, _) => Close();
             string[] port = [];
@@ -119,14 +119,14 @@ public sealed class CoreWebView2Environment
                 { if (views.TryGetValue(session.GetString()!, out var view)) view.OnEvent(m.GetProperty("method").GetString()!, m.GetProperty("params")); }
                 else
                 {
-                    var p = m.GetProperty("params");
-                    var target = m.GetProperty("method").GetString() switch
+                    var (method, p) = (m.GetProperty("method").GetString()!, m.GetProperty("params"));
+                    var target = method switch
                     {
                         "Target.targetCreated" => p.GetProperty("targetInfo").TryGetProperty("openerId", out var opener) ? opener.GetString() : null,
                         "Browser.downloadWillBegin" => p.GetProperty("frameId").GetString(),
                         _ => null
                     };
-                    views.Values.FirstOrDefault(v => v.TargetId == target)?.OnEvent(m.GetProperty("method").GetString()!, p);
+                    views.Values.FirstOrDefault(v => v.TargetId == target)?.OnEvent(method, p);
                 }
             }
         }
