@@ -141,7 +141,7 @@ internal sealed class MainWindow : Form
   /// <summary>
   /// Minimal shape check: version must be the number 1, claims and reports arrays, practice an
   /// object. A missing property throws KeyNotFoundException, a non-number version throws from
-  /// GetInt32, and {"version":2,...} throws InvalidDataException, which is an IOException.
+  /// GetInt32, and {"version":2,...} throws InvalidDataException.
   /// </summary>
   private static void Check(string s)
   {
@@ -225,7 +225,7 @@ internal sealed class MainWindow : Form
   {
       if (!File.Exists(Db) && !RecoveryFiles().Any()) return null;
       try { return ReadRecords(Db); }
-      catch (Exception ex) when (ex is IOException or CryptographicException or JsonException or InvalidOperationException or KeyNotFoundException or UnauthorizedAccessException or FormatException)
+      catch (Exception ex) when (ex is IOException or InvalidDataException or CryptographicException or JsonException or InvalidOperationException or KeyNotFoundException or UnauthorizedAccessException or FormatException)
       {
           // Candidates are tried newest first by write time; unreadable ones are skipped without
           // asking.

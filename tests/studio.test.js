@@ -1,6 +1,7 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
+const { execFileSync } = require('node:child_process');
 const { tempDir, records, answer, open, close, click } = require('./helper');
 
 const home = tempDir('wc-studio');
@@ -55,13 +56,20 @@ test('edits left unsaved are saved when the main window closes', async () => {
   await close(app);
 });
 
-test('a damaged records file is replaced by the newest readable recovery copy', async () => {
+// Writes records that decrypt for this user but have version 2, through Mono's DPAPI and the records' entropy.
+const version2 = db => execFileSync('csharp', ['-r:System.Security', '-e', `System.IO.File.WriteAllBytes(@"${db}",
+  System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes("{\\"version\\":2,\\"claims\\":[],\\"reports\\":[],\\"practice\\":{}}"),
+  System.Text.Encoding.UTF8.GetBytes("LANRERIA.CAWorkersCompStudio.v1"), System.Security.Cryptography.DataProtectionScope.CurrentUser))`], { env: { ...process.env, HOME: home } });
+
+test('a damaged or wrongly shaped records file is replaced by the newest readable recovery copy', async () => {
   const db = path.join(records(home), 'records.dat');
-  fs.writeFileSync(db, 'damaged');
-  const [app] = await Promise.all([open(home), answer('^Recover saved records$')]);
-  assert.strictEqual(await app.page.textContent('#status'), 'Records loaded.');
-  assert.strictEqual(await app.page.inputValue('#practice-name'), 'Valley Clinic North');
-  assert.strictEqual((await values(app.page, '#claims input')).length, 10);
-  assert.ok(fs.readdirSync(records(home)).some(name => name.startsWith('records.dat.damaged-')));
-  await close(app);
+  for (const [i, damage] of [() => fs.writeFileSync(db, 'damaged'), () => version2(db)].entries()) {
+    damage();
+    const [app] = await Promise.all([open(home), answer('^Recover saved records$')]);
+    assert.strictEqual(await app.page.textContent('#status'), 'Records loaded.');
+    assert.strictEqual(await app.page.inputValue('#practice-name'), 'Valley Clinic North');
+    assert.strictEqual((await values(app.page, '#claims input')).length, 10);
+    assert.strictEqual(fs.readdirSync(records(home)).filter(name => name.startsWith('records.dat.damaged-')).length, i + 1);
+    await close(app);
+  }
 });
