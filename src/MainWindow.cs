@@ -155,7 +155,7 @@ internal sealed class MainWindow : Form
   /// The length is checked before reading, so a file over 50,000,000 bytes is never loaded into
   /// memory.
   /// </summary>
-  private static byte[] ReadBounded(string path) { if (new FileInfo(path).Length > 50_000_000) throw new IOException("Record or backup exceeds 50 MB."); return File.ReadAllBytes(path); }
+  private static byte[] ReadBounded(string path) { if (new FileInfo(path).Length > PortableBackup.MaxFile) throw new IOException("Record or backup exceeds 50 MB."); return File.ReadAllBytes(path); }
   /// <summary>
   /// Decrypts then validates; it throws for another user's file, damaged bytes or a wrong shape,
   /// and callers rely on that to refuse bad data.
@@ -195,7 +195,7 @@ internal sealed class MainWindow : Form
   {
       // The shape is checked before encrypting, and the 50 MB cap matches ReadBounded so every
       // saved file can be read back.
-      Check(s); var b = Encrypt(s); if (b.Length > 50_000_000) throw new IOException("Encrypted database exceeds the 50 MB backup limit.");
+      Check(s); var b = Encrypt(s); if (b.Length > PortableBackup.MaxFile) throw new IOException("Encrypted database exceeds the 50 MB backup limit.");
       // The existing primary is decrypted first; if it is unreadable this throws and the damaged
       // file is not replaced. The self-test checks this. A readable primary becomes the .previous
       // copy.
@@ -525,7 +525,7 @@ internal sealed class MainWindow : Form
                  using (var d=new OpenFileDialog{Filter="Encrypted Studio backup (*.wcbackup)|*.wcbackup"})
                  {
                      if(d.ShowDialog(this)!=DialogResult.OK){Reply(id,true,null);break;}
-                     if(new FileInfo(d.FileName).Length > 50_000_000) throw new IOException("Backup exceeds 50 MB.");
+                     if(new FileInfo(d.FileName).Length > PortableBackup.MaxFile) throw new IOException("Backup exceeds 50 MB.");
                      string restored=ReadRecords(d.FileName);
                      // Save the current records first so they are kept as the previous copy.
                      if (p.ValueKind == JsonValueKind.Object) Save(p.GetRawText());

@@ -15,7 +15,7 @@ internal static class PortableBackup
     {
         if (password.Length is < 12 or > 256) throw new ArgumentException("Use a backup password of 12 to 256 characters.");
         var plain = Encoding.UTF8.GetBytes(text);
-        if (plain.Length > MaxFile - 52)
+        if (plain.Length > MaxFile - Header - Tag)
         {
             CryptographicOperations.ZeroMemory(plain);
             throw new IOException("Records exceed the portable backup size limit.");
