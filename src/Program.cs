@@ -1,5 +1,3 @@
-using Microsoft.Web.WebView2.WinForms;
-
 namespace LANRERIA.WorkersComp;
 
 internal static class Program
