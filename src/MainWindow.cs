@@ -646,9 +646,6 @@ internal sealed class MainWindow : Form
      Exception? failure = null;
      // A new GUID path per call means each print window serves only its own packet.
      string url = "https://print.studio.local/" + Guid.NewGuid().ToString("N") + "/reports.pdf";
-     EventHandler<CoreWebView2NavigationStartingEventArgs>? startingForThisPrint = null;
-     EventHandler<CoreWebView2NavigationCompletedEventArgs>? completedForThisPrint = null;
-     EventHandler<CoreWebView2ProcessFailedEventArgs>? failedForThisPrint = null;
      // The viewer gets 30,000 ms (30 seconds) to finish navigating before the window is closed
      // with a failure.
      using var timeout = new System.Windows.Forms.Timer { Interval = 30_000 };
@@ -665,7 +662,7 @@ internal sealed class MainWindow : Form
              var c = pdf.CoreWebView2;
              c.Settings.AreDevToolsEnabled = false; c.Settings.AreHostObjectsAllowed = false; c.Settings.IsWebMessageEnabled = false; c.Settings.IsStatusBarEnabled = false;
              // Only the one packet address may be navigated to.
-             c.NavigationStarting += startingForThisPrint = (_, e) => { if (e.Uri != url) e.Cancel = true; };
+             c.NavigationStarting += (_, e) => { if (e.Uri != url) e.Cancel = true; };
              c.NewWindowRequested += (_, e) => e.Handled = true;
              c.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
              // Both filters send every http and https request through the handler below.
@@ -682,8 +679,8 @@ internal sealed class MainWindow : Form
              };
              // Completion stops the timeout, and a failed navigation records the error and closes
              // the window.
-             c.NavigationCompleted += completedForThisPrint = (_, e) => { timeout.Stop(); if (!e.IsSuccess) { failure = new IOException("PDF viewer navigation failed."); window.Close(); } };
-             c.ProcessFailed += failedForThisPrint = (_, _) => { failure = new IOException("PDF viewer stopped responding."); if (!window.IsDisposed) window.Close(); };
+             c.NavigationCompleted += (_, e) => { timeout.Stop(); if (!e.IsSuccess) { failure = new IOException("PDF viewer navigation failed."); window.Close(); } };
+             c.ProcessFailed += (_, _) => { failure = new IOException("PDF viewer stopped responding."); if (!window.IsDisposed) window.Close(); };
              c.Navigate(url);
          }
          catch (Exception ex) { if (!window.IsDisposed) { failure = ex; window.Close(); } }
