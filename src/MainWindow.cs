@@ -360,7 +360,7 @@ internal sealed class MainWindow : Form
       if (Decrypt(File.ReadAllBytes(Db)) != "{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}") throw new IOException("Encrypted record round-trip failed.");
       Save("{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}");
       if (!File.Exists(Db + ".previous") || Decrypt(File.ReadAllBytes(Db + ".previous")) != "{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}") throw new IOException("Atomic save backup check failed.");
-      for (int i = 0; i < 10; i++) { const string snapshot = "{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}"; DailySnapshot(snapshot, DateTime.Today.AddDays(-9 + i)); }
+      for (int i = 0; i < 10; i++) DailySnapshot("{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}", DateTime.Today.AddDays(-9 + i));
       if (Directory.GetFiles(BackupDir, "*.dat").Length != 7 || RecoveryFiles().Any(f => ReadRecords(f) != "{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}")) throw new IOException("Recovery rotation failed.");
       // Portable backup round-trip, randomization, wrong-password and damage rejection.
       var backup = PortableBackup.Encode("{\"version\":1,\"claims\":[],\"reports\":[],\"practice\":{}}", "synthetic-test-password");
@@ -512,7 +512,7 @@ internal sealed class MainWindow : Form
              case "removeLicense": Reply(id, true, license.Remove()); break;
              // ready is set only after a successful load, which turns on saving at close; if
              // loading throws, closing never writes over the files.
-             case "load": string? raw = LoadRecords(); Reply(id, true, raw); ready = true; break;
+             case "load": Reply(id, true, LoadRecords()); ready = true; break;
              case "save": Save(p.GetRawText()); Reply(id, true, SaveStatus()); break;
              // Saves first, then copies the DPAPI-protected primary bytes unchanged, so this
              // backup opens only for the same Windows user. Replies true when written and false
@@ -577,7 +577,7 @@ internal sealed class MainWindow : Form
              case "printPacket":
                  // Shows the packet in a modal viewer; if the viewer fails, it throws and the page
                  // gets an error reply.
-                 byte[] packetToPrint=ReadPacket(p);ShowPdfPrintWindow(packetToPrint);Reply(id,true,true);break;
+                 ShowPdfPrintWindow(ReadPacket(p));Reply(id,true,true);break;
              case "importClaims":
                  using(var d=new OpenFileDialog{Filter="Patient import (*.csv;*.xlsx)|*.csv;*.xlsx",Multiselect=false})
                  {
