@@ -1,7 +1,7 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
-const { tempDir, press, answer, open, close, click } = require('./helper');
+const { tempDir, press, open, close, click } = require('./helper');
 
 const folder = tempDir('wc-backups');
 const patient = page => page.locator('#claims input').nth(1);
@@ -14,39 +14,27 @@ async function withClaim(test) {
   try { await test(app.page); } finally { await close(app); }
 }
 
-async function restore(page, button, file, ...password) {
-  const clicked = click(page, button);
-  await answer('^Open$', file);
-  if (password.length) await answer('^Open portable backup$', ...password);
-  return clicked;
-}
-
 test('a .wcbackup brings back the records saved into it', () => withClaim(async page => {
   const file = path.join(folder, 'records.wcbackup');
-  const clicked = click(page, 'backup');
-  await answer('^Save As$', file);
-  assert.strictEqual(await clicked, 'Backup written.');
+  assert.strictEqual(await click(page, 'backup', ['^Save As$', file]), 'Backup written.');
   await patient(page).fill('After Backup');
-  assert.strictEqual(await restore(page, 'restore', file), 'Records restored.');
+  assert.strictEqual(await click(page, 'restore', ['^Open$', file]), 'Records restored.');
   assert.strictEqual(await patient(page).inputValue(), 'Before Backup');
 }));
 
 test('a .wcportable opens with its password only', () => withClaim(async page => {
   const file = path.join(folder, 'records.wcportable');
-  let clicked = click(page, 'portableBackup');
-  await answer('^Save As$', file);
-  await answer('^Create transfer password$', 'correct horse battery', 'correct horse battery');
-  assert.strictEqual(await clicked, 'Backup written.');
+  const createPassword = ['^Create transfer password$', 'correct horse battery', 'correct horse battery'];
+  assert.strictEqual(await click(page, 'portableBackup', ['^Save As$', file], createPassword), 'Backup written.');
   await patient(page).fill('After Backup');
-  assert.match(await restore(page, 'portableRestore', file, 'wrong horse battery'), /^Incorrect backup password/);
+  assert.match(await click(page, 'portableRestore', ['^Open$', file], ['^Open portable backup$', 'wrong horse battery']), /^Incorrect backup password/);
   assert.strictEqual(await patient(page).inputValue(), 'After Backup');
-  assert.strictEqual(await restore(page, 'portableRestore', file, 'correct horse battery'), 'Records restored.');
+  assert.strictEqual(await click(page, 'portableRestore', ['^Open$', file], ['^Open portable backup$', 'correct horse battery']), 'Records restored.');
   assert.strictEqual(await patient(page).inputValue(), 'Before Backup');
 
   // A password under 12 characters is refused and the dialog stays open until cancelled.
-  clicked = click(page, 'portableBackup');
-  await answer('^Save As$', path.join(folder, 'short.wcportable'));
-  await answer('^Create transfer password$', 'too short', 'too short');
+  const clicked = click(page, 'portableBackup', ['^Save As$', path.join(folder, 'short.wcportable')],
+    ['^Create transfer password$', 'too short', 'too short']);
   await press('^OK$', 'Return');
   await press('^Create transfer password$', 'Escape');
   assert.strictEqual(await clicked, 'Backup cancelled.');

@@ -1,7 +1,7 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
-const { tempDir, until, answer, open, close, click } = require('./helper');
+const { tempDir, until, open, close, click } = require('./helper');
 
 const folder = tempDir('wc-claims'), opened = path.join(folder, 'opened.txt');
 const claims = [['007', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme, "West" Division'], ['0100', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith']];
@@ -17,11 +17,7 @@ test.after(() => close(app));
 
 const shown = async () => (await page.$$eval('#claims input', inputs => inputs.map(i => i.value))).join('|');
 
-async function dialog(button, title, file) {
-  const clicked = click(page, button);
-  await answer(title, path.join(folder, file));
-  return clicked;
-}
+const dialog = (button, title, file) => click(page, button, [title, path.join(folder, file)]);
 
 async function roundTrip(button, file) {
   assert.match(await dialog(button, '^Save As$', file), /written/);

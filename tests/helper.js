@@ -65,9 +65,11 @@ async function close(app) {
   await app.browser.close().catch(() => {});
 }
 
-// Clicks a button and waits for the status line to settle.
-async function click(page, id) {
+// Clicks a button, answers each dialog it opens in turn ([title, ...texts to type]) and waits for
+// the status line to settle.
+async function click(page, id, ...dialogs) {
   await page.click('#' + id);
+  for (const [title, ...texts] of dialogs) await answer(title, ...texts);
   await page.waitForFunction(() => document.getElementById('status').textContent !== 'Working…', null, { timeout: 60000 });
   return page.textContent('#status');
 }

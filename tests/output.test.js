@@ -2,17 +2,13 @@ const test = require('node:test');
 const assert = require('node:assert');
 const { execFileSync } = require('node:child_process');
 const path = require('node:path');
-const { tempDir, until, answer, open, closeWindow, close, click } = require('./helper');
+const { tempDir, until, open, closeWindow, close, click } = require('./helper');
 
 const home = tempDir('wc-output'), folder = tempDir('wc-pdfs');
 const text = file => execFileSync('pdftotext', [file, '-'], { encoding: 'utf8' });
 const pages = file => Number(/Pages:\s+(\d+)/.exec(execFileSync('pdfinfo', [file], { encoding: 'utf8' }))[1]);
 
-async function saveAs(page, button, name) {
-  const clicked = click(page, button);
-  await answer('^Save As$', path.join(folder, name));
-  return clicked;
-}
+const saveAs = (page, button, name) => click(page, button, ['^Save As$', path.join(folder, name)]);
 
 test('form PDFs, packets and the report PDF hold the data entered', async () => {
   const app = await open(home), { page } = app;
