@@ -1,6 +1,5 @@
 // The studio page: keeps the records, sends the host one request at a time and shows its replies.
 const $ = id => document.getElementById(id);
-const FORMS = ['PR-2', 'PR-3', 'PR-4', '5021', 'RFA', '10133.36'];
 const CLAIM_FIELDS = [['claimNumber'], ['patient'], ['birthDate', 'date'], ['injuryDate', 'date'], ['employer']];
 const PRACTICE_FIELDS = ['name', 'address', 'phone'];
 const newClaim = () => Object.fromEntries(CLAIM_FIELDS.map(([key]) => [key, '']));

@@ -1,6 +1,7 @@
-// Shared by the studio page and the self-test page: fills an official form's first page with the
-// practice, claim and report, merges filled forms into one packet, and turns bytes to and from
-// base64 for the host's messages. Needs pdf-lib.min.js.
+// Shared by the studio page and the self-test page: names the official forms, fills a form's first
+// page with the practice, claim and report, merges filled forms into one packet, and turns bytes to
+// and from base64 for the host's messages. Needs pdf-lib.min.js.
+const FORMS = ['PR-2', 'PR-3', 'PR-4', '5021', 'RFA', '10133.36'];
 const Forms = (() => {
   const { PDFDocument, StandardFonts } = PDFLib;
 
