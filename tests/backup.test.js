@@ -1,16 +1,14 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
-const { tempDir, press, open, close, click } = require('./helper');
+const { tempDir, press, open, close, click, addClaim } = require('./helper');
 
 const folder = tempDir('wc-backups');
 const patient = page => page.locator('#claims input').nth(1);
 
 async function withClaim(test) {
   const app = await open(tempDir('wc-home'));
-  await app.page.click('#addClaim');
-  await app.page.locator('#claims input').nth(0).fill('0042');
-  await patient(app.page).fill('Before Backup');
+  await addClaim(app.page, ['0042', 'Before Backup']);
   try { await test(app.page); } finally { await close(app); }
 }
 

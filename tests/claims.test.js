@@ -1,7 +1,7 @@
 const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
-const { tempDir, until, open, close, click } = require('./helper');
+const { tempDir, until, open, close, click, addClaim } = require('./helper');
 
 const folder = tempDir('wc-claims'), opened = path.join(folder, 'opened.txt');
 const claims = [['007', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme, "West" Division'], ['0100', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith']];
@@ -30,10 +30,7 @@ async function roundTrip(button, file) {
 }
 
 test('claims exported as CSV import back as the same claims', async () => {
-  for (const claim of claims) {
-    await page.click('#addClaim');
-    for (const [i, value] of claim.entries()) await page.locator('#claims tbody tr').last().locator('input').nth(i).fill(value);
-  }
+  for (const claim of claims) await addClaim(page, claim);
   await roundTrip('exportCsv', 'claims.csv');
 });
 

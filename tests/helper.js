@@ -74,4 +74,19 @@ async function click(page, id, ...dialogs) {
   return page.textContent('#status');
 }
 
-module.exports = { exe, sleep, tempDir, records, run, until, press, answer, open, closeWindow, close, click };
+// Adds a claim and fills its fields in order.
+async function addClaim(page, values) {
+  await page.click('#addClaim');
+  const inputs = page.locator('#claims tbody tr').last().locator('input');
+  for (const [i, value] of values.entries()) await inputs.nth(i).fill(value);
+}
+
+// Adds a report of that form and details to the selected claim.
+async function addReport(page, form, details) {
+  await page.click('#addReport');
+  const report = page.locator('#reports tbody tr').last();
+  await report.locator('select').selectOption(form);
+  await report.locator('textarea').fill(details);
+}
+
+module.exports = { exe, sleep, tempDir, records, run, until, press, answer, open, closeWindow, close, click, addClaim, addReport };

@@ -2,7 +2,7 @@ const test = require('node:test');
 const assert = require('node:assert');
 const { execFileSync } = require('node:child_process');
 const path = require('node:path');
-const { tempDir, until, open, closeWindow, close, click } = require('./helper');
+const { tempDir, until, open, closeWindow, close, click, addClaim, addReport } = require('./helper');
 
 const home = tempDir('wc-output'), folder = tempDir('wc-pdfs');
 const text = file => execFileSync('pdftotext', [file, '-'], { encoding: 'utf8' });
@@ -13,13 +13,9 @@ const saveAs = (page, button, name) => click(page, button, ['^Save As$', path.jo
 test('form PDFs, packets and the report PDF hold the data entered', async () => {
   const app = await open(home), { page } = app;
   await page.fill('#practice-name', 'Valley Clinic');
-  await page.click('#addClaim');
-  for (const [i, value] of ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme'].entries()) await page.locator('#claims input').nth(i).fill(value);
-  for (const [form, details] of [['PR-4', 'Left wrist strain.'], ['RFA', 'Physical therapy twice weekly.']]) {
-    await page.click('#addReport');
-    await page.locator('#reports select').last().selectOption(form);
-    await page.locator('#reports textarea').last().fill(details);
-  }
+  await addClaim(page, ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme']);
+  await addReport(page, 'PR-4', 'Left wrist strain.');
+  await addReport(page, 'RFA', 'Physical therapy twice weekly.');
   assert.strictEqual(await saveAs(page, 'formPdf', 'form.pdf'), 'Form PDF saved.');
   assert.match(text(path.join(folder, 'form.pdf')), /Form: RFA[\s\S]*Practice: Valley Clinic[\s\S]*Patient: Ana Ruiz[\s\S]*Physical therapy twice weekly\./);
   assert.strictEqual(await saveAs(page, 'packetPdf', 'packet.pdf'), 'Packet saved.');

@@ -2,20 +2,10 @@ const test = require('node:test');
 const assert = require('node:assert');
 const fs = require('node:fs'), path = require('node:path');
 const { execFileSync } = require('node:child_process');
-const { tempDir, records, answer, open, close, click } = require('./helper');
+const { tempDir, records, answer, open, close, click, addClaim, addReport } = require('./helper');
 
 const home = tempDir('wc-studio');
 const values = (page, selector) => page.$$eval(selector, inputs => inputs.map(i => i.value));
-
-async function addClaim(page, claim, form, details) {
-  await page.click('#addClaim');
-  const inputs = page.locator('#claims tbody tr').last().locator('input');
-  for (const [i, value] of claim.entries()) await inputs.nth(i).fill(value);
-  await page.click('#addReport');
-  const report = page.locator('#reports tbody tr').last();
-  await report.locator('select').selectOption(form);
-  await report.locator('textarea').fill(details);
-}
 
 test('the licence shows the evaluation and refuses a wrong or empty passcode', async () => {
   const app = await open(home);
@@ -35,8 +25,10 @@ test('the licence shows the evaluation and refuses a wrong or empty passcode', a
 test('claims and reports saved are there after a restart', async () => {
   let app = await open(home);
   await app.page.fill('#practice-name', 'Valley Clinic');
-  await addClaim(app.page, ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme'], 'PR-4', 'Left wrist strain.');
-  await addClaim(app.page, ['00456', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith'], 'RFA', 'Physical therapy.');
+  await addClaim(app.page, ['00123', 'Ana Ruiz', '1980-01-02', '2026-03-04', 'Acme']);
+  await addReport(app.page, 'PR-4', 'Left wrist strain.');
+  await addClaim(app.page, ['00456', 'Bo Chen', '1975-05-06', '2026-07-08', 'Zenith']);
+  await addReport(app.page, 'RFA', 'Physical therapy.');
   assert.strictEqual(await click(app.page, 'save'), 'Saved.');
   await close(app);
   app = await open(home);
